@@ -9,6 +9,8 @@ using Xunit;
 static class TestEnv
 {
     public static readonly string Root = Setup();
+    // The checkout, for the stand-ins in stubs/: tests/bin/Debug/net48 is four levels down.
+    public static readonly string Repo = Path.GetFullPath(Path.Combine(Paths.ExeDir, "..", "..", "..", ".."));
 
     static string Setup()
     {
