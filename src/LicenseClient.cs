@@ -12,23 +12,23 @@ static class LicenseClient
     public const string BuyUrl = "https://license-server.example/buy";
 
     // license.api.txt next to the executable may override the API base.
-    public static string ApiBase
+    public static string ApiBase { get { return ApiSetting("license.api.txt", DefaultApiBase); } }
+
+    // A server's address from a file next to the executable, else the built-in one.
+    internal static string ApiSetting(string file, string fallback)
     {
-        get
+        try
         {
-            try
+            string path = Path.Combine(Paths.ExeDir, file);
+            if (File.Exists(path))
             {
-                string path = Path.Combine(Paths.ExeDir, "license.api.txt");
-                if (File.Exists(path))
-                {
-                    string u = File.ReadAllText(path, Encoding.UTF8).Trim();
-                    if (u.Length > 8)
-                        return u.TrimEnd('/');
-                }
+                string u = File.ReadAllText(path, Encoding.UTF8).Trim();
+                if (u.Length > 8)
+                    return u.TrimEnd('/');
             }
-            catch { }
-            return DefaultApiBase;
         }
+        catch { }
+        return fallback;
     }
 
     static readonly byte[] Entropy = Encoding.UTF8.GetBytes("normetro-lic-v1");

@@ -252,7 +252,8 @@ internal static class TelegramSettings
     }
     static bool Send(string token, string admin, string text)
     {
-        string url = "https://api.telegram.org/bot" + token + "/sendMessage";
+        // telegram.api.txt next to the executable may override the Bot API's address.
+        string url = LicenseClient.ApiSetting("telegram.api.txt", "https://api.telegram.org") + "/bot" + token + "/sendMessage";
         // "/sendMessage" only. Nothing that could read or change anything.
         try
         {
