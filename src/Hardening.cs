@@ -80,8 +80,9 @@ static class Hardening
 
         // Sign-in stays possible without a code for the first day, until an authenticator is set up.
         Directory.CreateDirectory(Paths.DataDir);
-        File.WriteAllText(Paths.GraceFile, DateTime.UtcNow.AddHours(24).ToString("o", CultureInfo.InvariantCulture));
-        Report(say, "grace until " + File.ReadAllText(Paths.GraceFile));
+        string until = DateTime.UtcNow.AddHours(24).ToString("o", CultureInfo.InvariantCulture);
+        File.WriteAllText(Paths.GraceFile, until);
+        Report(say, "grace until " + until);
 
         Tool(say, "sc", "create windowslock binPath= \"\\\"" + Paths.InstalledExe + "\\\" /service\" start= auto");
         Tool(say, "sc", "start windowslock");
