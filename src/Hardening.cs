@@ -130,12 +130,7 @@ static class Hardening
                 string[] parts = line.Substring(8).Split(',');
                 int start;
                 if (parts.Length != 2 || !int.TryParse(parts[1], out start)) continue;
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey + "\\" + parts[0], true))
-                {
-                    if (key == null) { Report(say, parts[0] + ": service not found"); continue; }
-                    key.SetValue("Start", start, RegistryValueKind.DWord);
-                }
-                Report(say, parts[0] + ": Start=" + start + " set back");
+                if (SetStart(parts[0], start, say)) Report(say, parts[0] + ": Start=" + start + " set back");
             }
         }
         Tool(say, "sc", "stop windowslock");
@@ -174,14 +169,20 @@ static class Hardening
 
     static void DisableService(string name, int previousStart, List<string> policy, Action<string> say)
     {
-        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey + "\\" + name, true))
-        {
-            if (key == null) { Report(say, name + ": service not found"); return; }
-            key.SetValue("Start", 4, RegistryValueKind.DWord);
-        }
+        if (!SetStart(name, 4, say)) return;
         policy.Add("service=" + name + "," + previousStart);
         Report(say, name + ": disabled (Start was " + previousStart + ")");
         Tool(say, "sc", "stop " + name);
+    }
+
+    static bool SetStart(string service, int start, Action<string> say)
+    {
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey + "\\" + service, true))
+        {
+            if (key == null) { Report(say, service + ": service not found"); return false; }
+            key.SetValue("Start", start, RegistryValueKind.DWord);
+            return true;
+        }
     }
 
     static int Tool(Action<string> say, string name, string args)
