@@ -24,8 +24,8 @@ class MainForm : Form
         GroupBox licence = Add(this, new GroupBox { Text = "Licence" }, 10, 64, 485, 96);
         Add(licence, new Label { Text = "Key" }, 10, 26, 40, 20);
         keyBox = Add(licence, new TextBox(), 50, 22, 225, 24);
-        AddButton(licence, "Activate", 285, 20, 90, Activate);
-        AddButton(licence, "Move licence", 380, 20, 95, MoveLicence);
+        AddButton(licence, "Activate", 285, 20, 90, delegate { Licence(() => LicenseClient.Activate(keyBox.Text)); });
+        AddButton(licence, "Move licence", 380, 20, 95, delegate { Licence(LicenseClient.TransferUnbind); });
         licenceResult = Add(licence, new Label(), 10, 52, 465, 38);
 
         GroupBox auth = Add(this, new GroupBox { Text = "Authenticator" }, 10, 166, 485, 330);
@@ -91,17 +91,10 @@ class MainForm : Form
             + (Native.SG_IsEnrolled() == 1 ? "An authenticator is set up." : "No authenticator is set up yet.");
     }
 
-    void Activate(object sender, EventArgs e)
+    void Licence(Func<LicenseInfo> call)
     {
         // The licence server may be out of reach; that is shown, not thrown.
-        try { licenceResult.Text = LicenseClient.Activate(keyBox.Text).Message; }
-        catch (Exception ex) { licenceResult.Text = "The licence server could not be reached: " + ex.Message; }
-        RefreshStatus();
-    }
-
-    void MoveLicence(object sender, EventArgs e)
-    {
-        try { licenceResult.Text = LicenseClient.TransferUnbind().Message; }
+        try { licenceResult.Text = call().Message; }
         catch (Exception ex) { licenceResult.Text = "The licence server could not be reached: " + ex.Message; }
         RefreshStatus();
     }
