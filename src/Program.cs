@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 // Entry point. The same exe decides what it is from its arguments.
@@ -24,7 +25,7 @@ static class Program
 
         // Anything else that ends up here unelevated gets elevated first rather than doing
         // half a job as the wrong account.
-        if (!IsAdmin()) { Relaunch(args); return 0; }
+        if (!IsAdmin()) return Relaunch(args);
 
         // Reached only when elevated, so an elevated relaunch of a CLI call lands here with the
         // same arguments.
@@ -72,17 +73,24 @@ static class Program
         return p.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
     }
 
-    static void Relaunch(string[] args)
+    static int Relaunch(string[] args)
     {
         var psi = new ProcessStartInfo();
         psi.FileName = Application.ExecutablePath;
         psi.UseShellExecute = true;
         psi.Verb = "runas";
-        // Arguments are joined with plain spaces and no quoting, so an argument holding a space
-        // arrives split in two.
-        if (args != null && args.Length > 0) psi.Arguments = string.Join(" ", args);
-        // A declined UAC prompt throws here; the caller still returns 0.
-        try { Process.Start(psi); } catch { }
+        // Each argument is quoted, so one holding a space or a quote arrives whole.
+        if (args != null && args.Length > 0) psi.Arguments = string.Join(" ", Array.ConvertAll(args, Quote));
+        // A declined UAC prompt throws here, and nothing ran.
+        try { Process.Start(psi); } catch { return 1; }
+        return 0;
+    }
+
+    // Quotes one argument the way the C runtime splits a command line: backslashes are doubled
+    // only where a quote follows them, the closing quote included.
+    static string Quote(string arg)
+    {
+        return "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"";
     }
 }
 
