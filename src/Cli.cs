@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using System.ServiceProcess;
 using System.Text;
-using System.Windows.Forms;
 
 internal static class Cli
 {

@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.ServiceProcess;
-
 // What Check returns, in one place. Ok is whether to carry on at all.
 internal sealed class LicenseInfo
 {

@@ -4,7 +4,6 @@ using System.Text;
 using System.Net;
 using System.Security.Cryptography;
 using System.Collections.Generic;
-using System.Windows.Forms;
 
 // A small file of two facts: the bot token and who to tell. The token lives
 // in its own file, encrypted to the machine with DPAPI before it is written,
