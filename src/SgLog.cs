@@ -12,8 +12,8 @@ static class SgLog
             // Any line holding RECOVERY=, in any case, is replaced whole, so no part of a recovery
             // key is ever written to the log.
             if (line.IndexOf("RECOVERY=", StringComparison.OrdinalIgnoreCase) >= 0) line = "BitLocker recovery key created and shown on screen only";
-            Directory.CreateDirectory(@"C:\ProgramData\windowslock");
-            string path = Path.Combine(@"C:\ProgramData\windowslock", "install.log");
+            Directory.CreateDirectory(Paths.DataDir);
+            string path = Path.Combine(Paths.DataDir, "install.log");
             // The lock covers append and rotation together so two threads cannot move the file
             // while the other writes.
             lock (Gate)

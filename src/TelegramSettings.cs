@@ -309,7 +309,7 @@ internal static class TelegramSettings
             sb.Append(store.Admins[i]);
             sb.Append("\n");
         }
-        Directory.CreateDirectory(@"C:\ProgramData\windowslock");
+        Directory.CreateDirectory(Paths.DataDir);
         // The ACL is set before writing so the new file inherits it, and again after in case the
         // write replaced it.
         Native.SG_EnsureAcl();
