@@ -29,7 +29,7 @@ internal static class Cli
         try
         {
             File.AppendAllText(Path.Combine(Paths.ExeDir, "selftest-result.txt"),
-                line + Environment.NewLine, System.Text.Encoding.UTF8);
+                line + Environment.NewLine, Encoding.UTF8);
         }
         catch { }
     }
@@ -39,17 +39,17 @@ internal static class Cli
         // The result file is removed first so Say appends only this run's lines.
         try { File.Delete(Path.Combine(Paths.ExeDir, "selftest-result.txt")); } catch { }
         // Crypto first. If this fails the next steps are pointless.
-        System.Text.StringBuilder buf = new System.Text.StringBuilder(512);
+        StringBuilder buf = new StringBuilder(512);
         // The same buffer is reused for each native step; its capacity of 512 is the most text
         // either call may write back.
         int rc = Native.SG_SelfTest(buf, buf.Capacity);
         Say("crypto=" + rc + " " + buf);
-        if (rc != 0) return rc;
+        if (rc != Native.Ok) return rc;
         // Then what the machine gives back with no driver.
         buf.Length = 0;
         rc = Native.SG_Probe(buf, buf.Capacity);
         Say("probe=" + rc + " " + buf);
-        if (rc != 0) return rc;
+        if (rc != Native.Ok) return rc;
         // Then the QR encoder, locally.
         Net.Codecrete.QrCodeGenerator.QrCode qr = Net.Codecrete.QrCodeGenerator.QrCode.EncodeText(
             "otpauth://totp/windowslock:TEST?secret=JBFHX9CSUMMI2IFV&issuer=windowslock",
@@ -75,10 +75,10 @@ internal static class Cli
     {
         Console.WriteLine("enrolled=" + Native.SG_IsEnrolled());
         // Both GUID buffers hold 80 characters, enough for a braced GUID string.
-        StringBuilder a = new StringBuilder(80), u = new StringBuilder(80);
-        Native.SG_GetGuids(a, a.Capacity, u, u.Capacity);
-        Console.WriteLine("filter=" + u);
-        Console.WriteLine("installed=" + Hardening.FilterInstalled(u.ToString()));
+        StringBuilder provider = new StringBuilder(80), filter = new StringBuilder(80);
+        Native.SG_GetGuids(provider, provider.Capacity, filter, filter.Capacity);
+        Console.WriteLine("filter=" + filter);
+        Console.WriteLine("installed=" + Hardening.FilterInstalled(filter.ToString()));
         Console.WriteLine("grace=" + Hardening.GracePending());
         Console.WriteLine("license=" + LicenseClient.DescribeLocal());
         Console.WriteLine("machine=" + LicenseClient.MachineId());
