@@ -261,11 +261,9 @@ static class LicenseClient
         string user = Field(body, "user");
         string from = Field(body, "from");
         string json = "{\"license_key\":\"" + JsonEscape(local.Key) + "\",\"machine_id\":\"" + JsonEscape(MachineId()) + "\",\"hostname\":\"" + JsonEscape(HostName()) + "\",\"account\":\"" + JsonEscape(user) + "\",\"kind\":\"" + JsonEscape(kind.Length > 0 ? kind : "sign-in") + "\",\"source_ip\":\"" + JsonEscape(from) + "\",\"event_time\":\"" + JsonEscape(when) + "\"}";
-        string resp;
         try
         {
-            resp = PostJson(ApiBase + "/api/v1/login-event", json);
-            return ReadBool(resp, "ok");
+            return ReadBool(PostJson(ApiBase + "/api/v1/login-event", json), "ok");
         }
         catch (Exception ex)
         {
