@@ -77,7 +77,7 @@ static class Native
     {
         // Medium error correction trades some density for readability when scanned off a screen.
         var qr = Net.Codecrete.QrCodeGenerator.QrCode.EncodeText(text, Net.Codecrete.QrCodeGenerator.QrCode.Ecc.Medium);
-        // scale 4, border 8
+        // border 4, scale 8
         byte[] bmp = qr.ToBmpBitmap(4, 8);
         // The Bitmap copy is returned because an Image from a stream needs that stream kept open,
         // and both are disposed here.
